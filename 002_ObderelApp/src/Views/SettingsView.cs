@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace Obderel.App.Views;
+
+public partial class SettingsView : UserControl { public SettingsView() { InitializeComponent(); } }
