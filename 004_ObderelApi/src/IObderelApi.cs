@@ -74,10 +74,10 @@ public interface IObderelApi
     Task<CheckoutResult> BuyPremiumAsync(CancellationToken ct = default);
 
     /// <summary>Latest product news.</summary>
-    Task<NewsItem> GetLatestNewsAsync(CancellationToken ct = default);
+    Task<NewsItem?> GetLatestNewsAsync(CancellationToken ct = default);
 
     /// <summary>Sponsor shown in the support area.</summary>
-    Task<Sponsor> GetSponsorAsync(CancellationToken ct = default);
+    Task<Sponsor?> GetSponsorAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Supplementary aggregate usage metrics (install/update/active).
@@ -87,5 +87,5 @@ public interface IObderelApi
     /// <summary>
     /// Current public remote config.
     /// </summary>
-    Task<RemoteConfig> GetRemoteConfigAsync(CancellationToken ct = default);
+    Task<RemoteConfig?> GetRemoteConfigAsync(CancellationToken ct = default);
 }

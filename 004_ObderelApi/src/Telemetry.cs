@@ -107,7 +107,7 @@ public sealed class TelemetryState
 /// </summary>
 public static class TelemetryLifecycle
 {
-    public static List<TelemetryEvent> OnLaunch(TelemetryState state, string version, DateTimeOffset now, string setup)
+    public static List<TelemetryEvent> OnLaunch(TelemetryState state, string version, DateTimeOffset now, string? setup)
     {
         ArgumentNullException.ThrowIfNull(state);
         var events = new List<TelemetryEvent>();
