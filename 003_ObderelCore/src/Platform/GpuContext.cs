@@ -6,7 +6,7 @@ public enum GpuVendor { Intel, Nvidia, Amd, Other }
 /// <summary>
 /// A video controller with its vendor, PnP device id and driver class key.
 /// </summary>
-public sealed record GpuInfo(string Name, GpuVendor Vendor, string PnpDeviceId, string ClassKey)
+public sealed record GpuInfo(string Name, GpuVendor Vendor, string PnpDeviceId, string? ClassKey)
 {
     /// <summary>HKLM subkey (under CurrentControlSet\Enum) for the PnP device instance.</summary>
     public string EnumKey => @"SYSTEM\CurrentControlSet\Enum\" + PnpDeviceId;

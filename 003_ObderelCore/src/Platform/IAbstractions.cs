@@ -12,7 +12,7 @@ public enum Hive { LocalMachine, CurrentUser }
 
 public interface IRegistry
 {
-    RegValue Get(RegPath path);
+    RegValue? Get(RegPath path);
     void Set(RegPath path, RegValue value);
     void Delete(RegPath path);
     bool KeyExists(Hive hive, string key);
@@ -109,7 +109,7 @@ public interface IDisplayManager
 public interface IDnsManager
 {
     IReadOnlyList<AdapterDns> GetAdapters();
-    void SetServers(string settingId, string[] servers);
+    void SetServers(string settingId, string[]? servers);
 }
 
 public interface IDeviceManager
@@ -127,5 +127,3 @@ public interface IHardwareInfo
     IReadOnlyList<NetAdapterKey> PhysicalNetAdapters { get; }
     IReadOnlyList<string> ActiveInterfaceIds { get; }
 }
-
-public enum GpuVendor { Unknown, Nvidia, Amd, Intel }

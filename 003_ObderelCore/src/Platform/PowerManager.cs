@@ -18,51 +18,51 @@ public sealed partial class PowerManager : IPowerManager
     private static partial nint LocalFree(nint mem);
 
     // Active scheme
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerGetActiveScheme(nint root, out nint scheme);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerSetActiveScheme(nint root, in Guid scheme);
 
     // Enumeration / metadata
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerEnumerate(nint root, nint scheme, nint subgroup,
         uint accessFlags /* POWER_DATA_ACCESSOR: 16 = ACCESS_SCHEME */, uint index,
         [Out] byte[] buffer, ref uint size);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerReadFriendlyName(nint root, in Guid scheme, nint subgroup,
         nint setting, [Out] byte[]? buffer, ref uint size);
 
     // Values (AC = plugged in, DC = battery)
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerReadACValueIndex(nint root, in Guid scheme, in Guid subgroup,
         in Guid setting, out uint value);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerReadDCValueIndex(nint root, in Guid scheme, in Guid subgroup,
         in Guid setting, out uint value);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerWriteACValueIndex(nint root, in Guid scheme, in Guid subgroup,
         in Guid setting, uint value);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerWriteDCValueIndex(nint root, in Guid scheme, in Guid subgroup,
         in Guid setting, uint value);
 
     // Scheme management
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerDuplicateScheme(nint root, in Guid source, ref nint dest);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerDeleteScheme(nint root, in Guid scheme);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerWriteFriendlyName(nint root, in Guid scheme, nint subgroup,
         nint setting, byte[] buffer, uint size);
 
-    [LibraryImport("powrprof.dll", ExactSpelling = true)]
+    [LibraryImport("powrprof.dll")]
     private static unsafe partial uint PowerWriteDescription(nint root, in Guid scheme, nint subgroup,
         nint setting, byte[] buffer, uint size);
 

@@ -286,7 +286,7 @@ namespace Obderel.Core.Platform
                     .Select(a => _servers.TryGetValue(a.SettingId, out string[]? servers) ? a with { StaticServers = servers } : a)
                     .ToList();
 
-            public void SetServers(string settingId, string[] servers)
+            public void SetServers(string settingId, string[]? servers)
                 => _servers[settingId] = servers ?? [];
         }
 
@@ -348,6 +348,27 @@ namespace Obderel.Core.Platform
             public uint? GetFeature(uint feature, uint valueType)
                 => _writes.TryGetValue((feature, valueType), out uint written) ? written : _inner.GetFeature(feature, valueType);
             public bool SetFeature(uint feature, uint valueType, uint value) { _writes[(feature, valueType)] = value; return true; }
+        }
+
+        // Mode switches stay in memory; List shows the real displays with the session's modes as
+        // their current ones.
+        private sealed class OverlayDisplayManager : IDisplayManager
+        {
+            private readonly IDisplayManager _inner;
+            private readonly Dictionary<string, DisplayMode> _modes;
+
+            public OverlayDisplayManager(IDisplayManager inner)
+            {
+                _inner = inner;
+                _modes = new(StringComparer.OrdinalIgnoreCase);
+            }
+
+            public IReadOnlyList<DisplayInfo> List()
+                => _inner.List()
+                    .Select(d => _modes.TryGetValue(d.DeviceName, out DisplayMode? mode) ? d with { Current = mode } : d)
+                    .ToList();
+
+            public void SetMode(string deviceName, DisplayMode mode) => _modes[deviceName] = mode;
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Obderel.Core.Platform
             {
                 // Kills the whole process tree, not just the direct child.
                 try { process.Kill(true); } catch { } // already gone is the outcome we wanted
-                throw new TimeoutException($"{fileName} {arguments} timed out.");
+                throw new System.TimeoutException($"{fileName} {arguments} timed out.");
             }
             // Exit has been observed, so these reads complete once the streams close.
             return new CommandResult(process.ExitCode, output.Result + error.Result);

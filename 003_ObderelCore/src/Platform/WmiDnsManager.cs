@@ -57,7 +57,7 @@ public sealed class WmiDnsManager : IDnsManager
     }
 
     /// <summary>Passing null (or an empty array) reverts that adapter to DHCP.</summary>
-    public void SetServers(string settingId, string[] servers)
+    public void SetServers(string settingId, string[]? servers)
     {
         using var searcher = new ManagementObjectSearcher(
             $"SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID = '{settingId.Replace("'", "")}'");

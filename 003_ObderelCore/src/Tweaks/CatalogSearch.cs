@@ -85,7 +85,7 @@ public static class CatalogSearch
 
         // This can be an empty set rather than null, meaning the query had words but nothing
         // matched.
-        return [.. all.Where(t => words.Any(w => WordMatches(t, w, categoryText(t)))).Select(t => t.Id)];
+        return new HashSet<int>(all.Where(t => words.Any(w => WordMatches(t, w, categoryText(t)))).Select(t => t.Id));
     }
 
     private static bool WordMatches(TweakDefinition t, string word, string category)

@@ -116,7 +116,7 @@ public sealed record CleanFiles(
 
     public override bool IsApplied(SystemContext s) => false; // it's a cleanup — it needs doing every time
 
-    public override ChangePreview Preview(SystemContext s) => new(Label, Format(MeasureBytes()), "Cleaned");
+    public override ChangePreview Preview(SystemContext s) => new(Label, Format(MeasureBytes()), "Cleaned", AlreadyApplied: false);
 
     /// <summary>Human-readable byte count.</summary>
     public static string Format(long bytes) => bytes switch

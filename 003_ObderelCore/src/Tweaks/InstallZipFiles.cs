@@ -134,7 +134,7 @@ public sealed record InstallZipFiles(
     public override ChangePreview Preview(SystemContext s) => new(
         Label,
         Directory.Exists(Destination) ? "Game found" : "(game not installed)",
-        $"Install {EntryPrefix}* from verified package");
+        $"Install {EntryPrefix}* from verified package", AlreadyApplied: false);
 
     private sealed record Installed(string Path, string? BackupPath);
 }

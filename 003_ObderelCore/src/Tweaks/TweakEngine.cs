@@ -193,8 +193,7 @@ public sealed class TweakEngine
         }
 
         // Non-toggle tweaks reach the journal only here, after every action succeeded.
-        if (recordByStep)
-            _journal.Put(entry);
+        _journal.Put(entry);
 
         // A new power plan is now active: move the other tweaks' power values onto it.
         if (actions.Any(a => a is CreatePowerPlan))
@@ -299,7 +298,7 @@ public sealed class TweakEngine
     {
         var entry = _journal.Get(tweak.Id);
         if (entry is null)
-            return new TweakStatus(TweakState.NotApplied, null, new Dictionary<string, string>(), false, false);
+            return new TweakStatus(TweakState.Off, null, new Dictionary<string, string>(), false, false);
 
         bool applied;
         try
@@ -326,7 +325,7 @@ public sealed class TweakEngine
         // Tweaks built from the game list drift when the installed games change after applying.
         // Detect this by rebuilding and comparing keys.
         bool gameListChanged = tweak.UsesGameList && GameListChanged(tweak, entry);
-        return new TweakStatus(applied ? TweakState.Applied : TweakState.Drifted,
+        return new TweakStatus(applied ? TweakState.On : TweakState.Drifted,
             entry.AppliedAt, entry.Options, needsRestart, gameListChanged);
     }
 

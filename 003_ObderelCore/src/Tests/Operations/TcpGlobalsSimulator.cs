@@ -1,7 +1,7 @@
 using System.Globalization;
 using Obderel.Core.Platform;
 
-namespace Obderel.Core.Tests.Operations;
+namespace Obderel.Core.Tweaks;
 
 /// <summary>
 /// The globals the tweak pack manages, and the netsh/PowerShell reads it performs.

@@ -95,13 +95,13 @@ public sealed class ScewinCli
                 // loss after a successful import would leave no exact restore point.
                 var now = DateTimeOffset.Now;
                 pending = changes.Select(c => new FirmwareJournalEntry(
-                    c.setting,
-                    c.change.Question,
-                    titles.GetValueOrDefault(c.setting, c.change.Question),
-                    c.change.FromCode,
-                    c.change.FromLabel,
-                    c.change.ToCode,
-                    c.change.ToLabel,
+                    c.SettingId,
+                    c.Change.Question,
+                    titles.GetValueOrDefault(c.SettingId, c.Change.Question),
+                    c.Change.FromCode,
+                    c.Change.FromLabel,
+                    c.Change.ToCode,
+                    c.Change.ToLabel,
                     machine.BoardManufacturer,
                     machine.BoardProduct,
                     machine.BiosVersion,
