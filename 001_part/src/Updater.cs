@@ -22,10 +22,17 @@ public class Updater
     public Panel innerPanel; // Inner panel for loading bar
     public Form updateForm; // Update form reference
 
+    /// <summary>The environment variable that, when set, overrides the update server URL.</summary>
+    public const string UrlVariable = "OBDEREL_UPDATE_URL";
+
     // Constructor
     public Updater()
     {
         UpdateUrl = "https://updates.obderel.example/api/update/";
+        // An environment override points the updater at another update server, as the app's
+        // OBDEREL_UPDATE_FEED does for its feed; an empty one leaves the built-in URL.
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(UrlVariable)))
+            UpdateUrl = Environment.GetEnvironmentVariable(UrlVariable);
         BackupDir = "backup";
         DownloadFilePath = "Obderel.zip";
         AppExecutable = "Obderel.exe";

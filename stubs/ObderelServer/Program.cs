@@ -1,0 +1,7 @@
+// STAND-IN, not the product's server: a small local replacement for the servers Obderel talks to,
+// bound to 127.0.0.1 and holding its state in memory. It serves the update API the updater calls,
+// from a folder of <version>.zip releases.
+//
+//   dotnet run --project stubs/ObderelServer -- --urls http://127.0.0.1:5080 --releases <folder>
+
+Obderel.Stubs.StubServer.Create(args).Run();

@@ -1,0 +1,23 @@
+namespace Obderel.Stubs;
+
+/// <summary>Builds the stand-in server. Tests start it in-process on a free port.</summary>
+public static class StubServer
+{
+    /// <summary>
+    /// Arguments: <c>--urls</c> (default http://127.0.0.1:5080; only 127.0.0.1 addresses are
+    /// served) and <c>--releases</c>, the folder of release zips.
+    /// </summary>
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.ClearProviders();
+        var urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5080";
+        if (urls.Split(';').Any(u => !new Uri(u).Host.Equals("127.0.0.1", StringComparison.Ordinal)))
+            throw new ArgumentException("The stand-in binds 127.0.0.1 only.");
+        builder.WebHost.UseUrls(urls);
+
+        var app = builder.Build();
+        UpdateApi.Map(app, builder.Configuration["releases"] ?? "releases");
+        return app;
+    }
+}
