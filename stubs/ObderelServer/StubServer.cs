@@ -3,9 +3,13 @@ namespace Obderel.Stubs;
 /// <summary>Builds the stand-in server. Tests start it in-process on a free port.</summary>
 public static class StubServer
 {
+    /// <summary>The request-signing key the app is built with.</summary>
+    public const string DefaultSigningKey = "obderel-app-signing-key";
+
     /// <summary>
     /// Arguments: <c>--urls</c> (default http://127.0.0.1:5080; only 127.0.0.1 addresses are
-    /// served) and <c>--releases</c>, the folder of release zips.
+    /// served), <c>--releases</c>, the folder of release zips, and <c>--signing-key</c>, the key
+    /// request bodies are signed with (default: the app's).
     /// </summary>
     public static WebApplication Create(string[] args)
     {
@@ -16,8 +20,13 @@ public static class StubServer
             throw new ArgumentException("The stand-in binds 127.0.0.1 only.");
         builder.WebHost.UseUrls(urls);
 
+        var state = new StubState();
+        builder.Services.AddSingleton(state);
         var app = builder.Build();
         UpdateApi.Map(app, builder.Configuration["releases"] ?? "releases");
+        AccountApi.Map(app, state, builder.Configuration["signing-key"] ?? DefaultSigningKey);
+        TelemetryApi.Map(app, state);
+        PartnerCenterApi.Map(app, state);
         return app;
     }
 }
