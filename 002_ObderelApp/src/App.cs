@@ -104,7 +104,7 @@ public sealed class FindingBrush : IValueConverter
 {
     public object Convert(object value, Type t, object p, CultureInfo c) =>
         Application.Current.FindResource(value is FindingLevel lvl
-            ? lvl switch { FindingLevel.Success => "Success", FindingLevel.Accent => "Accent", _ => "Info" }
+            ? lvl switch { FindingLevel.Good => "Success", FindingLevel.Suggestion => "Accent", _ => "Info" }
             : "Info");
     public object ConvertBack(object value, Type t, object p, CultureInfo c) => throw new NotSupportedException();
 }
@@ -112,7 +112,7 @@ public sealed class FindingBrush : IValueConverter
 public sealed class FindingGlyph : IValueConverter
 {
     public object Convert(object value, Type t, object p, CultureInfo c) => value is FindingLevel lvl
-        ? lvl switch { FindingLevel.Success => "\uE73E", FindingLevel.Accent => "\uE8BE", _ => "\uE946" }
+        ? lvl switch { FindingLevel.Good => "\uE73E", FindingLevel.Suggestion => "\uE8BE", _ => "\uE946" }
         : "\uE946";
     public object ConvertBack(object value, Type t, object p, CultureInfo c) => throw new NotSupportedException();
 }

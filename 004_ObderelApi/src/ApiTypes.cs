@@ -36,7 +36,7 @@ public sealed record Sponsor(string Name, string Text, string? LinkUrl);
 /// The public remote config. The default value pauses nothing, has no notice and disables no
 /// tweak.
 /// </summary>
-public sealed record RemoteConfig(bool ApplyingPaused = false, string? Notice = null, IReadOnlySet<int>? PausedTweaks = null)
+public sealed record RemoteConfig(bool ApplyingPaused = false, string? Notice = null, IReadOnlyCollection<int>? PausedTweaks = null)
 {
     /// <summary>Whether the server has paused this one tweak.</summary>
     public bool IsDisabled(int tweakId) => PausedTweaks?.Contains(tweakId) ?? false;

@@ -262,12 +262,10 @@ public sealed class TelemetryService : IDisposable
 				else
 				{
 					// Opted out mid-run: wait quietly until the opt-out is cleared.
-					outcome = TelemetryOutcome.Sent;
+					outcome = TelemetryOutcome.Ok;
 					drain = false;
 				}
-				// Rate limiting counts as success for the failure streak, so backoff there is left
-				// to TelemetryBackoff rather than growing.
-				_failures = outcome is TelemetryOutcome.Sent or TelemetryOutcome.RateLimited ? 0 : _failures + 1;
+				_failures = outcome is TelemetryOutcome.Ok ? 0 : _failures + 1;
 				await Task.Delay(TelemetryBackoff.After(outcome, _failures, drain), ct).ConfigureAwait(false);
 			}
 		}
@@ -284,11 +282,11 @@ public sealed class TelemetryService : IDisposable
 	/// visible to tests as the unit of behaviour CI asserts.</summary>
 	internal async Task<(TelemetryOutcome outcome, bool drain)> FlushOnceAsync(CancellationToken ct)
 	{
-		// A zero timeout makes this non-blocking: an overlapping pass returns Sent with no drain
+		// A zero timeout makes this non-blocking: an overlapping pass returns Ok with no drain
 		// instead of waiting its turn.
 		if (!await _flush.WaitAsync(0, ct).ConfigureAwait(false))
 		{
-			return (TelemetryOutcome.Sent, false);
+			return (TelemetryOutcome.Ok, false);
 		}
 		try
 		{
@@ -296,7 +294,7 @@ public sealed class TelemetryService : IDisposable
 			if (state is null)
 			{
 				// Unreadable state counts as a failure so the backoff grows.
-				return (TelemetryOutcome.Failed, false);
+				return (TelemetryOutcome.Unavailable, false);
 			}
 			if (!state.Registered)
 			{
@@ -314,9 +312,9 @@ public sealed class TelemetryService : IDisposable
 					SaveState();
 					// Drain is true so the next pass registers again without the full failure
 					// delay.
-					return (TelemetryOutcome.Failed, true);
+					return (TelemetryOutcome.Unavailable, true);
 				}
-				if (registered.outcome != TelemetryOutcome.Sent)
+				if (registered.outcome != TelemetryOutcome.Ok)
 				{
 					return (registered.outcome, false);
 				}
@@ -342,22 +340,22 @@ public sealed class TelemetryService : IDisposable
 				}
 			}
 
-			// Peek without removing: events leave the queue only after a Sent or Rejected answer,
+			// Peek without removing: events leave the queue only after an Ok or Rejected answer,
 			// so a failed send keeps them for retry.
 			IReadOnlyList<TelemetryEvent> batch = _queue.Peek(50);
 			if (batch.Count == 0)
 			{
-				return (TelemetryOutcome.Sent, false);
+				return (TelemetryOutcome.Ok, false);
 			}
 			TelemetryOutcome sent = await _transport.SendAsync(state, batch, ct).ConfigureAwait(false);
 			switch (sent)
 			{
 				// A rejected batch is dropped too; resending it would be rejected forever and
 				// block the queue.
-				case TelemetryOutcome.Sent or TelemetryOutcome.Rejected:
+				case TelemetryOutcome.Ok or TelemetryOutcome.Rejected:
 					_queue.Remove(batch.Select(e => e.Uid));
 					break;
-				case TelemetryOutcome.NotRegistered or TelemetryOutcome.Unauthorized:
+				case TelemetryOutcome.Unknown or TelemetryOutcome.Unauthorized:
 					// Server-side registration lost (a redeploy): re-register on the next pass.
 					lock (_stateGate)
 					{
@@ -366,9 +364,9 @@ public sealed class TelemetryService : IDisposable
 					SaveState();
 					break;
 			}
-			// Rejected is reported as Sent so it resets the failure count; drain tells the backoff
+			// Rejected is reported as Ok so it resets the failure count; drain tells the backoff
 			// that more is queued.
-			return (sent == TelemetryOutcome.Rejected ? TelemetryOutcome.Sent : sent, _queue.Count > 0);
+			return (sent == TelemetryOutcome.Rejected ? TelemetryOutcome.Ok : sent, _queue.Count > 0);
 		}
 		finally
 		{

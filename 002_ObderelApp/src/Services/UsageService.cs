@@ -1,3 +1,4 @@
+using System.IO;
 using Obderel.Api;
 
 namespace Obderel.App.Services;

@@ -48,11 +48,11 @@ public sealed partial class BiosSettingRowViewModel : ObservableObject
     /// </summary>
     public bool HasCaution => Caution is not null && CanSelect;
 
-    /// <summary>Only <see cref="BiosSettingState.Changes"/> rows can be ticked — done/locked/etc don't.</summary>
-    public bool CanSelect => Review.State == BiosSettingState.Changes;
+    /// <summary>Only <see cref="BiosSettingState.Ready"/> rows can be ticked — done/locked/etc don't.</summary>
+    public bool CanSelect => Review.State == BiosSettingState.Ready;
 
     /// <summary>Already at the recommendation — a green check instead of a dead switch.</summary>
-    public bool IsDone => Review.State == BiosSettingState.Done;
+    public bool IsDone => Review.State == BiosSettingState.AlreadySet;
 
     /// <summary>Small orange marker on goal-preselected rows so you know why they are on.</summary>
     public string GoalTag => Setting.Goal switch
@@ -71,14 +71,14 @@ public sealed partial class BiosSettingRowViewModel : ObservableObject
     /// <summary>Human group name for the rail chip and row kicker — not the raw enum.</summary>
     public string GroupName => Setting.Group switch
     {
-        BiosGroup.Cpu => "CPU power",
+        BiosGroup.CpuPower => "CPU power",
         BiosGroup.Fabric => "Infinity Fabric",
         BiosGroup.Pcie => "PCIe",
         BiosGroup.Clocks => "Clocks and latency",
         BiosGroup.Storage => "Storage",
         BiosGroup.Usb => "USB and wake",
         BiosGroup.Sleep => "Sleep",
-        BiosGroup.Features => "CPU features",
+        BiosGroup.Cpu => "CPU features",
         BiosGroup.Security => "Security features",
         BiosGroup.Protection => "Hardware protection",
         _ => "Extras"
@@ -87,9 +87,9 @@ public sealed partial class BiosSettingRowViewModel : ObservableObject
     /// <summary>The right-hand status line: what would change, already set, or why it is off the list.</summary>
     public string StatusText => Review.State switch
     {
-        BiosSettingState.Changes => string.Join("\n",
+        BiosSettingState.Ready => string.Join("\n",
             Review.Changes.Select(c => $"{c.Question}: {c.FromLabel} → {c.ToLabel}")),
-        BiosSettingState.Done => SetByObderel ? "Set by Obderel" : "Already set on this PC",
+        BiosSettingState.AlreadySet => SetByObderel ? "Set by Obderel" : "Already set on this PC",
         _ => Review.Reason ?? ""
     };
 }

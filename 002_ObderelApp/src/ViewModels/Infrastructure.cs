@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Obderel.App.Proto;
 using Obderel.App.Services;
 
 namespace Obderel.App.ViewModels;
@@ -111,7 +110,7 @@ public sealed partial class MainViewModel : ObservableObject
     public MainViewModel(AppServices services)
     {
         Services = services;
-        Screen = new LoginViewModel(this, prefill: true);
+        Screen = new LoginViewModel(this, autoResume: true);
         // HasHistory is computed, so it must be re-raised whenever the collection changes.
         History.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasHistory));
     }
@@ -232,7 +231,7 @@ public sealed partial class MainViewModel : ObservableObject
         Toasts.Clear();
         History.Clear();
         UnreadCount = 0;
-        Screen = new LoginViewModel(this, prefill: false);
+        Screen = new LoginViewModel(this, autoResume: false);
     }
 }
 

@@ -5,9 +5,6 @@ using Obderel.Core.Tweaks;
 
 namespace Obderel.App.ViewModels;
 
-/// <summary>Where the scan is for one provider. Drives both the spinner and the finished bar.</summary>
-public enum DnsScanPhase { Waiting, Testing, Done, NoAnswer }
-
 /// <summary>One provider row in the DNS picker: name, server list, scan phase, and result.</summary>
 public sealed partial class DnsScanRowViewModel(DnsProvider provider) : ObservableObject
 {

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Data;
+using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -91,7 +92,7 @@ public sealed partial class OptimizeViewModel : ObservableObject
         {
             // Only a swap of the whole config matters here. Other property changes leave card
             // state alone.
-            if (e.PropertyName != nameof(ObderelConfig.Current))
+            if (e.PropertyName != nameof(Services.RemoteConfigService.Current))
                 return;
 
             foreach (var t in Tweaks)
@@ -122,9 +123,7 @@ public sealed partial class OptimizeViewModel : ObservableObject
             StateFilter.Attention => t.UiState
                 is TweakUiState.NeedsReapply or TweakUiState.RestartRequired
                     or TweakUiState.NeedsSetup or TweakUiState.Failed or TweakUiState.Partial,
-            StateFilter.Compatible => t.Compatibility?.Level
-                is SupportLevel.Supported or SupportLevel.ProfileRequired
-                    or SupportLevel.Experimental or SupportLevel.ManualOnly,
+            StateFilter.Compatible => t.Compatibility?.Level is SupportLevel.Supported,
             _ => true,
         };
     }

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Obderel.Api;
@@ -97,7 +98,7 @@ public sealed partial class PremiumViewModel : ObservableObject
     /// </summary>
     public int CompatiblePremiumCount =>
         Optimize.Tweaks.Count(t => !t.IsFree &&
-            t.Compatibility?.Level is SupportLevel.Supported or SupportLevel.Partial or SupportLevel.VirtualMachine);
+            t.Compatibility?.Level is SupportLevel.Supported or SupportLevel.Partial);
 
     /// <summary>
     /// Tied to Optimize's load state: while it is still loading, the compatibility line and dialog
@@ -196,7 +197,7 @@ public sealed partial class PremiumViewModel : ObservableObject
 
         var details = new List<DialogDetail>
         {
-            new("Price", $"{PriceText}, one time", Emphasized: true),
+            new("Price", $"{PriceText}, one time", Emphasis: true),
             new("Unlocks", $"{PremiumOnlyCount} more optimizations (all {TotalCount})", false),
         };
         // The compatibility row is left out while Optimize is still loading, so the dialog never
@@ -215,7 +216,7 @@ public sealed partial class PremiumViewModel : ObservableObject
             CancelText = "Not now",
             Details = details,
             Note = applying,
-            NoteTone = notApplicable ? Tone.Caution : Tone.Success
+            NoteTone = notApplicable ? Tone.Warning : Tone.Success
         });
         if (go) await CheckoutAsync();
     }

@@ -3,12 +3,8 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Obderel.App.Services;
-using Obderel.Core.Communication;
 
 namespace Obderel.App.ViewModels;
-
-/// <summary>The page the main area is showing.</summary>
-public enum Page { Optimize, Premium, News, Settings }
 
 /// <summary>
 /// Owns the shell: navigation between pages, the account menu, notifications and
@@ -259,7 +255,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         if (!await Main.ConfirmAsync("Restart now?",
                 "Save your work first. Windows will restart immediately to finish applying your optimizations.",
-                "Restart", danger: false))
+                "Restart", destructive: false))
             return;
 
         // Restarts immediately with no delay; the confirmation above is the only chance to save
@@ -293,7 +289,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         if (!await Main.ConfirmAsync("Sign out?",
                 "Optimizations you've applied stay on this PC. Sign back in to manage them.",
-                "Sign out", danger: false))
+                "Sign out", destructive: false))
             return;
 
         // Cancelled before sign-out so a welcome lookup still in flight stops instead of finishing

@@ -318,8 +318,8 @@ public sealed partial class TweakCardViewModel : ObservableObject
             if (RevertNeedsRestart) return TweakUiState.RestartRequired;
             // Compatibility decides the state only for cards that are off. An active tweak keeps
             // showing its own state.
-            if (Compatibility?.Level == SupportLevel.Incompatible) return TweakUiState.Unsupported;
-            if (Compatibility?.Level == SupportLevel.AlreadyActive) return TweakUiState.AlreadyOptimal;
+            if (Compatibility?.Level == SupportLevel.Unsupported) return TweakUiState.Unsupported;
+            if (Compatibility?.Level == SupportLevel.AlreadyOptimal) return TweakUiState.AlreadyOptimal;
             if (Compatibility?.Level == SupportLevel.NeedsSetup) return TweakUiState.NeedsSetup;
             if (_page.NeedsAdmin) return TweakUiState.NeedsAdmin;
             return TweakUiState.Available;
@@ -625,25 +625,25 @@ public sealed partial class TweakCardViewModel : ObservableObject
     public string CompatText => Compatibility?.Level switch
     {
         SupportLevel.Supported => "Compatible",
-        SupportLevel.Caution => "Partly compatible",
-        SupportLevel.Incompatible => "Not compatible",
+        SupportLevel.Partial => "Partly compatible",
+        SupportLevel.Unsupported => "Not compatible",
         SupportLevel.NeedsSetup => "Needs setup",
-        SupportLevel.AlreadyActive => "Already at max",
+        SupportLevel.AlreadyOptimal => "Already at max",
         SupportLevel.Unknown => "Checked on apply",
         _ => "Checking…"
     };
 
     public Tone CompatTone => Compatibility?.Level switch
     {
-        SupportLevel.Supported or SupportLevel.AlreadyActive => Tone.Success,
-        SupportLevel.Caution or SupportLevel.NeedsSetup => Tone.Warning,
-        SupportLevel.Incompatible => Tone.Danger,
+        SupportLevel.Supported or SupportLevel.AlreadyOptimal => Tone.Success,
+        SupportLevel.Partial or SupportLevel.NeedsSetup => Tone.Warning,
+        SupportLevel.Unsupported => Tone.Danger,
         _ => Tone.Neutral
     };
 
     /// <summary>Only the cautionary compatibility outcomes earn a spot in the meta row.</summary>
     public bool ShowCompatInRow => Compatibility?.Level is
-        SupportLevel.Caution or SupportLevel.Incompatible or SupportLevel.NeedsSetup;
+        SupportLevel.Partial or SupportLevel.Unsupported or SupportLevel.NeedsSetup;
 
     public IReadOnlyList<Requirement> Requirements =>
         Compatibility?.Requirements ?? [];
@@ -1044,8 +1044,8 @@ public sealed partial class TweakCardViewModel : ObservableObject
 
         var review = FirmwareSafetyPolicy.Review([rebar], export, BiosContext.From(Engine.System.Hardware)).Single();
         // Optimal and NotApplicable need no write, so the method returns without a toast.
-        if (review.State is BiosSettingState.Optimal or BiosSettingState.NotApplicable) return;
-        if (review.State != BiosSettingState.Optimizable)
+        if (review.State is BiosSettingState.AlreadySet or BiosSettingState.NotApplicable) return;
+        if (review.State != BiosSettingState.Ready)
         {
             Main.Toast("Set Resizable BAR in BIOS",
                 "Your BIOS doesn't expose Above 4G Decoding / Re-Size BAR in a form Obderel can change. Turn them on in BIOS setup for the full gain.",
@@ -1401,7 +1401,7 @@ public sealed partial class TweakCardViewModel : ObservableObject
         foreach (var row in BiosRows) row.PropertyChanged -= OnBiosRowChanged;
         BiosRows.Clear();
         foreach (var review in reviews
-                     .Where(r => r.State is BiosSettingState.Optimizable or BiosSettingState.Optimal)
+                     .Where(r => r.State is BiosSettingState.Ready or BiosSettingState.AlreadySet)
                      .OrderBy(r => r.State)
                      .ThenBy(r => r.Setting.Group))
         {
@@ -1410,9 +1410,9 @@ public sealed partial class TweakCardViewModel : ObservableObject
             BiosRows.Add(row);
         }
 
-        var optimizable = reviews.Count(r => r.State == BiosSettingState.Optimizable);
-        var optimal = reviews.Count(r => r.State == BiosSettingState.Optimal);
-        var missing = reviews.Count(r => r.State == BiosSettingState.Missing);
+        var optimizable = reviews.Count(r => r.State == BiosSettingState.Ready);
+        var optimal = reviews.Count(r => r.State == BiosSettingState.AlreadySet);
+        var missing = reviews.Count(r => r.State == BiosSettingState.NotFound);
         BiosSummary = $"{identity.BoardManufacturer} {identity.BoardProduct}, BIOS {identity.BiosVersion}: {export.QuestionNames.Count} settings read. {optimizable} can be optimized, {optimal} already are, and {missing} of Obderel's {BiosSettings.All.Count} aren't on this BIOS.";
         RaiseBios();
     }
