@@ -1,9 +1,8 @@
 using System.Net;
 using System.Text;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using Obderel.Api;
 using Obderel.Stubs;
+using Obderel.Tests;
 
 namespace Obderel.Api.Tests;
 
@@ -11,16 +10,15 @@ namespace Obderel.Api.Tests;
 public sealed class ServerTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("obderel-server-").FullName;
-    private WebApplication _server = null!;
+    private StandIn _server = null!;
     private StubState _state = null!;
     private string _base = "";
 
     public async Task InitializeAsync()
     {
-        _server = StubServer.Create(["--urls", "http://127.0.0.1:0"]);
-        await _server.StartAsync();
-        _state = _server.Services.GetRequiredService<StubState>();
-        _base = _server.Urls.Single();
+        _server = await StandIn.StartAsync();
+        _state = _server.State;
+        _base = _server.Url;
     }
 
     public async Task DisposeAsync()

@@ -1,10 +1,9 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using Obderel.Api;
 using Obderel.App.Services;
 using Obderel.Core.Tweaks;
 using Obderel.Core.Tweaks.Firmware;
 using Obderel.Stubs;
+using Obderel.Tests;
 
 // AppServices.Create reads the data folder from the environment.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,16 +13,15 @@ namespace Obderel.App.Tests;
 public sealed class ServicesTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("obderel-app-").FullName;
-    private WebApplication _server = null!;
+    private StandIn _server = null!;
     private StubState _state = null!;
     private string _base = "";
 
     public async Task InitializeAsync()
     {
-        _server = StubServer.Create(["--urls", "http://127.0.0.1:0"]);
-        await _server.StartAsync();
-        _state = _server.Services.GetRequiredService<StubState>();
-        _base = _server.Urls.Single();
+        _server = await StandIn.StartAsync();
+        _state = _server.State;
+        _base = _server.Url;
     }
 
     public async Task DisposeAsync()

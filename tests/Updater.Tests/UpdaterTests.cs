@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using Microsoft.AspNetCore.Builder;
-using Obderel.Stubs;
+using Obderel.Tests;
 
 namespace Updater.Tests;
 
@@ -11,15 +10,14 @@ public sealed class UpdaterTests : IAsyncLifetime
     private readonly string _dir = Directory.CreateTempSubdirectory("obderel-updater-").FullName;
     private string Releases => Path.Combine(_dir, "releases");
     private string App => Path.Combine(_dir, "app");
-    private WebApplication _server = null!;
+    private StandIn _server = null!;
 
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(Releases);
         Directory.CreateDirectory(App);
         File.WriteAllText(Path.Combine(App, "data.txt"), "old");
-        _server = StubServer.Create(["--urls", "http://127.0.0.1:0", "--releases", Releases]);
-        await _server.StartAsync();
+        _server = await StandIn.StartAsync("--releases", Releases);
     }
 
     public async Task DisposeAsync()
@@ -40,7 +38,7 @@ public sealed class UpdaterTests : IAsyncLifetime
     private int RunUpdater()
     {
         var start = new ProcessStartInfo("xvfb-run", ["-a", "mono", Built("001_part", "Updater.exe")]) { WorkingDirectory = App };
-        start.Environment["OBDEREL_UPDATE_URL"] = _server.Urls.Single() + "/api/update/";
+        start.Environment["OBDEREL_UPDATE_URL"] = _server.Url + "/api/update/";
         using var updater = Process.Start(start)!;
         Assert.True(updater.WaitForExit(TimeSpan.FromSeconds(90)));
         return updater.ExitCode;
