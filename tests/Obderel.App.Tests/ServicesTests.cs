@@ -99,14 +99,22 @@ public sealed class ServicesTests : IAsyncLifetime
     }
 
     [Fact]
+    public void TheUnlockSoundShipsWhereSoundServiceLooks()
+    {
+        var wav = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Sounds", "unlock.wav"));
+        Assert.Equal("WAVE", System.Text.Encoding.ASCII.GetString(wav, 8, 4));
+    }
+
+    [Fact]
     public async Task RemoteConfigKeepsTheCacheWhenTheServerFails()
     {
         _state.Config = new { applyingPaused = true, notice = "Back soon", pausedTweaks = new[] { 4 } };
         var config = new RemoteConfigService(Client(_base), _dir);
-        var changes = new List<string?>();
-        config.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
-        await config.RefreshAsync();
-        Assert.Equal([nameof(RemoteConfigService.Current)], changes);
+        var changes = new List<(string?, int)>();
+        config.PropertyChanged += (_, e) => changes.Add((e.PropertyName, Environment.CurrentManagedThreadId));
+        UiThread.Run(config.RefreshAsync);
+        // The app's subscribers update views, so they must be told on the caller's (UI) thread.
+        Assert.Equal([(nameof(RemoteConfigService.Current), Environment.CurrentManagedThreadId)], changes);
 
         var offline = new RemoteConfigService(Client("http://127.0.0.1:9"), _dir);
         offline.LoadCached();
@@ -167,5 +175,28 @@ public sealed class ServicesTests : IAsyncLifetime
 
         // Events are queued in the background, so only the set is certain, not the order.
         Assert.Equal(["checkout_result", "checkout_started", "sign_in"], (await Queued(3)).Order());
+    }
+
+    /// <summary>Runs async work on this thread, as a UI thread's context does.</summary>
+    private sealed class UiThread : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Add((d, state));
+
+        public static void Run(Func<Task> work)
+        {
+            var previous = Current;
+            var context = new UiThread();
+            SetSynchronizationContext(context);
+            try
+            {
+                var task = work();
+                task.ContinueWith(_ => context._posted.CompleteAdding(), TaskScheduler.Default);
+                foreach (var (d, state) in context._posted.GetConsumingEnumerable()) d(state);
+                task.GetAwaiter().GetResult();
+            }
+            finally { SetSynchronizationContext(previous); }
+        }
     }
 }

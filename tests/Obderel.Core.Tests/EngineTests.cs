@@ -188,7 +188,7 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public async Task CleanupDeletesOnlyOldFilesAndOneShotAndPresenceTweaksAreJournaled()
+    public async Task CleanupDeletesOnlyOldFilesAndOneShotAndToggleTweaksAreJournaled()
     {
         var junk = Directory.CreateDirectory(Path.Combine(_pc.Dir, "junk")).FullName;
         File.WriteAllText(Path.Combine(junk, "old.tmp"), new string('x', 2048));
@@ -201,10 +201,12 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(["new.tmp"], Directory.GetFiles(junk).Select(Path.GetFileName));
         Assert.NotNull(_pc.Journal.Get(2));
 
-        var presence = FakePc.Tweak(3, TweakKind.Presence, new SetRegistryValue(new RegPath(Hive.CurrentUser, "K", "V"), RegValue.DWord(1)));
-        Assert.True((await _pc.Engine.ApplyAsync(presence)).Success);
-        Assert.Equal(TweakState.On, _pc.Engine.GetStatus(presence).State);
-        Assert.False((await _pc.Engine.ApplyAsync(FakePc.Tweak(4, TweakKind.Presence))).Success);
+        var toggle = FakePc.Tweak(3, new SetRegistryValue(new RegPath(Hive.CurrentUser, "K", "V"), RegValue.DWord(1)));
+        Assert.True((await _pc.Engine.ApplyAsync(toggle)).Success);
+        Assert.Equal(TweakState.On, _pc.Engine.GetStatus(toggle).State);
+        var empty = FakePc.Tweak(4);
+        Assert.False((await _pc.Engine.ApplyAsync(empty)).Success);
+        Assert.Equal(TweakState.Off, _pc.Engine.GetStatus(empty).State);
     }
 
     [Fact]

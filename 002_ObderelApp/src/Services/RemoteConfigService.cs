@@ -39,7 +39,7 @@ public sealed class RemoteConfigService(IObderelApi api, string dataDirectory) :
 	{
 		try
 		{
-			if (await api.GetRemoteConfigAsync().ConfigureAwait(false) is not { } fresh)
+			if (await api.GetRemoteConfigAsync() is not { } fresh)
 			{
 				return;
 			}

@@ -1,7 +1,7 @@
 namespace Obderel.Core.Tweaks;
 
 public enum TweakCategory { Fps, InputDelay, Network, Bios, General }
-public enum TweakKind { Toggle, OneShot, Advisor, Presence }
+public enum TweakKind { Toggle, OneShot, Advisor }
 public enum TweakRisk { Safe, Caution }
 /// <summary>
 /// Values match the Windows service Start registry DWORD, so casting writes them directly.

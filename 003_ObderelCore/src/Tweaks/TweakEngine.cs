@@ -135,9 +135,8 @@ public sealed class TweakEngine
         try { actions = BuildActions(tweak, options); }
         catch (Exception ex) { return ApplyResult.Fail(ex.Message); }
 
-        // A presence tweak with no actions would leave no journal entry, so it would look not
-        // applied; failing says so instead.
-        if (actions.Count == 0 && tweak.Kind == TweakKind.Presence)
+        // A toggle with no actions would change nothing yet read as on; failing says so instead.
+        if (actions.Count == 0 && tweak.Kind == TweakKind.Toggle)
             return ApplyResult.Fail("Nothing on this PC needed changing, so it wasn't turned on.");
 
         var entry = new JournalEntry(tweak.Id, DateTimeOffset.Now, new Dictionary<string, string>(options),
