@@ -7,26 +7,8 @@ using Obderel.Tests;
 namespace Obderel.Api.Tests;
 
 /// <summary>The real client, telemetry transport and store analytics against the stand-in server.</summary>
-public sealed class ServerTests : IAsyncLifetime
+public sealed class ServerTests() : StandInTests("obderel-server-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("obderel-server-").FullName;
-    private StandIn _server = null!;
-    private StubState _state = null!;
-    private string _base = "";
-
-    public async Task InitializeAsync()
-    {
-        _server = await StandIn.StartAsync();
-        _state = _server.State;
-        _base = _server.Url;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _server.DisposeAsync();
-        Directory.Delete(_dir, true);
-    }
-
     private ObderelClient Client(Func<string, bool>? openBrowser = null, string key = StubServer.DefaultSigningKey) =>
         new(new ApiOptions(_base + "/api/", key, _base + "/telemetry", TimeSpan.FromSeconds(5)), new HttpClient(),
             new SessionStore(Path.Combine(_dir, "session.bin")), openBrowser ?? (_ => false));

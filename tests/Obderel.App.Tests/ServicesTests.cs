@@ -10,26 +10,8 @@ using Obderel.Tests;
 
 namespace Obderel.App.Tests;
 
-public sealed class ServicesTests : IAsyncLifetime
+public sealed class ServicesTests() : StandInTests("obderel-app-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("obderel-app-").FullName;
-    private StandIn _server = null!;
-    private StubState _state = null!;
-    private string _base = "";
-
-    public async Task InitializeAsync()
-    {
-        _server = await StandIn.StartAsync();
-        _state = _server.State;
-        _base = _server.Url;
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _server.DisposeAsync();
-        Directory.Delete(_dir, true);
-    }
-
     private AppSettings Settings() => AppSettings.Load(_dir);
 
     private TelemetryService Telemetry(AppSettings settings) =>

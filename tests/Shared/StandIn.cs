@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Obderel.Stubs;
+using Xunit;
 
 namespace Obderel.Tests;
 
@@ -21,4 +22,26 @@ public sealed class StandIn : IAsyncDisposable
     }
 
     public ValueTask DisposeAsync() => App.DisposeAsync();
+}
+
+/// <summary>Tests that start the stand-in for each test and work in a temporary folder of their own.</summary>
+public abstract class StandInTests(string folderPrefix) : IAsyncLifetime
+{
+    protected readonly string _dir = Directory.CreateTempSubdirectory(folderPrefix).FullName;
+    private StandIn _server = null!;
+    protected StubState _state = null!;
+    protected string _base = "";
+
+    public async Task InitializeAsync()
+    {
+        _server = await StandIn.StartAsync();
+        _state = _server.State;
+        _base = _server.Url;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
 }
