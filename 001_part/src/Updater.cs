@@ -17,6 +17,7 @@ public class Updater
     private string AppExecutable; // Application executable
     private BackgroundWorker bgWorker; // Background worker
     private bool downloadComplete; // Download completion flag
+    private bool downloadFinished; // Download ended, with or without an error
     private System.Timers.Timer updateTimeoutTimer; // Update timeout timer
     public Panel outerPanel; // Outer panel for loading bar
     public Panel innerPanel; // Inner panel for loading bar
@@ -65,6 +66,7 @@ public class Updater
         // Backup current version
         if (!BackupCurrentVersion())
         {
+            StopTimeoutTimer();
             return updateErrors.BACKUP_FAILED;
         }
 
@@ -73,6 +75,10 @@ public class Updater
         bgWorker.DoWork += new DoWorkEventHandler(BgWorker_DoWork);
         bgWorker.ProgressChanged += new ProgressChangedEventHandler(BgWorker_ProgressChanged);
         bgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BgWorker_RunWorkerCompleted);
+
+        // The timeout covers the download; once files are written the extraction runs to its end,
+        // and a failure there restores the backup itself.
+        StopTimeoutTimer();
 
         // Start background work
         bgWorker.RunWorkerAsync();
@@ -159,8 +165,8 @@ public class Updater
             // Start the download
             client.DownloadFileAsync(new Uri(UpdateUrl + version + "/download"), DownloadFilePath);
 
-            // Simulate blocking until download is complete
-            while (!downloadComplete)
+            // Simulate blocking until the download ends, successfully or not
+            while (!downloadFinished)
             {
                 Application.DoEvents(); // Allow UI updates and event processing
             }
@@ -200,6 +206,7 @@ public class Updater
         {
             downloadComplete = true;
         }
+        downloadFinished = true;
     }
 
     // Verify the checksum of the downloaded file
@@ -421,7 +428,8 @@ public class Updater
     private void OnTimeout(object sender, ElapsedEventArgs e)
     {
         updateTimeoutTimer.Stop();
-        updateForm.Close();
+        // The timer raises this on a worker thread, so the form is closed on its own thread.
+        updateForm.BeginInvoke(new MethodInvoker(updateForm.Close));
         Environment.Exit(7); // Exit with code 7
 
         GC.KeepAlive(this);

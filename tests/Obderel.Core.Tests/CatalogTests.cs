@@ -57,7 +57,7 @@ public sealed class CatalogTests : IDisposable
             Assert.Equal(Unsupported, verdicts[id]);
         }
         Assert.Equal(NeedsSetup, verdicts[3]);
-        Assert.Equal(Partial, verdicts[4]);
+        Assert.Equal(AlreadyOptimal, verdicts[4]);
         Assert.Equal(AlreadyOptimal, verdicts[11]);
         Assert.Equal(Partial, verdicts[22]);
         Assert.Equal(Supported, verdicts[12]);

@@ -270,6 +270,11 @@ public sealed class EngineTests : IDisposable
         var bad = FakePc.Tweak(2, new InstallZipFiles("Pack", "https://files.example/pack.zip", new string('0', 64), "pack/", game));
 
         Assert.Contains("integrity check", (await engine.ApplyAsync(bad)).Error);
+        // A folder where the package has b.txt stops the extraction after a.txt was overwritten.
+        var blocked = Directory.CreateDirectory(Path.Combine(game, "pack", "b.txt"));
+        Assert.False((await engine.ApplyAsync(good)).Success);
+        Assert.Equal("old", File.ReadAllText(a));
+        blocked.Delete();
         Assert.True((await engine.ApplyAsync(good)).Success);
         Assert.Equal("new", File.ReadAllText(a));
         Assert.False(File.Exists(Path.Combine(_pc.Dir, "evil.txt")));

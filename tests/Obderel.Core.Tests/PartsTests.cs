@@ -25,7 +25,7 @@ public sealed class PartsTests : IDisposable
 
         Assert.Equal(2, changes);
         Assert.Equal([@"C:\Games\fortnite.exe"], File.ReadAllLines(Path.Combine(_dir, "Stored", "games")));
-        Assert.Contains(@"C:\Games\fortnite.exe", new GameLibrary(_dir).Games);
+        Assert.Equal([@"C:\Games\fortnite.exe"], new GameLibrary(_dir).Games);
     }
 
     [Fact]

@@ -64,11 +64,16 @@ public sealed class UpdaterTests : IAsyncLifetime
     }
 
     [Fact]
-    public void WithNoReleaseTheDownloadFailsAndNothingChanges()
+    public void WithNoReleaseOrAFailedDownloadNothingChanges()
     {
         Assert.Equal(1, RunUpdater());
 
         Assert.Equal(["data.txt"], Directory.GetFileSystemEntries(App).Select(Path.GetFileName));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(App, "data.txt")));
+
+        // The server names a release it then fails to send: the updater ends at once, not at its timeout.
+        File.CreateSymbolicLink(Path.Combine(Releases, "1.3.0.zip"), "missing");
+        Assert.Equal(1, RunUpdater());
         Assert.Equal("old", File.ReadAllText(Path.Combine(App, "data.txt")));
     }
 }

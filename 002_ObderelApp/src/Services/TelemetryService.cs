@@ -257,7 +257,16 @@ public sealed class TelemetryService : IDisposable
 				bool drain;
 				if (Enabled)
 				{
-					(outcome, drain) = await FlushOnceAsync(ct).ConfigureAwait(false);
+					try
+					{
+						(outcome, drain) = await FlushOnceAsync(ct).ConfigureAwait(false);
+					}
+					catch (Exception) when (!ct.IsCancellationRequested)
+					{
+						// A failed pass counts as a failure and the loop goes on, so the queue is
+						// sent on a later pass.
+						(outcome, drain) = (TelemetryOutcome.Unavailable, false);
+					}
 				}
 				else
 				{

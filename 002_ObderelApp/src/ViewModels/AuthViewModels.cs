@@ -131,8 +131,8 @@ public sealed partial class LoginViewModel : ObservableObject
         IsResuming = true;
         try
         {
-            // Only ApiException is caught here; any other failure ends this unobserved task and
-            // leaves IsResuming true.
+            // The failures the form's own submit handles are caught here too, since nothing
+            // observes this task and an escaping one would leave IsResuming true.
             var result = await _main.Services.Api.ResumeSessionAsync();
             if (result.Success)
             {
@@ -140,7 +140,7 @@ public sealed partial class LoginViewModel : ObservableObject
                 return;
             }
         }
-        catch (ApiException)
+        catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         {
             // A stale token during a brief outage shouldn't block sign-in; just show the form.
         }

@@ -148,13 +148,15 @@ public sealed partial class PremiumViewModel : ObservableObject
 
     internal void Raise()
     {
-        // Every derived property that depends on IsPremium or Optimize's counts is listed here. A
-        // new one that is missing from this list won't refresh when Premium arrives.
+        // Every derived property that depends on IsPremium, the offer or Optimize's tweaks and
+        // counts is listed here. A new one that is missing from this list won't refresh when
+        // Premium arrives.
         foreach (var name in new[]
         {
             nameof(IsPremium), nameof(HeroTitle), nameof(HeroDetail),
             nameof(CompatiblePremiumCount), nameof(HasCompatibility), nameof(CompatibilityText),
             nameof(FreeCount), nameof(PremiumOnlyCount), nameof(Comparison),
+            nameof(TotalCount), nameof(PriceText), nameof(BuyText), nameof(FreePlanAnswer), nameof(Groups),
         })
         {
             OnPropertyChanged(name);

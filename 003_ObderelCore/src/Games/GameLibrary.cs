@@ -13,8 +13,8 @@ public sealed class GameLibrary
     public GameLibrary(string dataDirectory)
     {
         _path = Path.Combine(dataDirectory, "Stored", "games");
-        // Older location still read on load; saving always writes only the new path, so entries
-        // move there on the next change.
+        // Older location still read on load; saving writes only the new path and deletes the old
+        // file, so entries move there on the next change and a removed one stays removed.
         _legacyPaths = [Path.Combine(dataDirectory, "games")];
         _games = Load();
         // Readers get a copy, so the list they hold never changes under them while Add or Remove
@@ -60,6 +60,7 @@ public sealed class GameLibrary
         // Creates the "Stored" folder on first save; writing would fail without it.
         _ = Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         File.WriteAllLines(_path, _games);
+        foreach (var legacy in _legacyPaths) File.Delete(legacy);
         // The snapshot is replaced before Changed fires, so handlers see the new list.
         _snapshot = [.. _games];
         Changed?.Invoke(this, EventArgs.Empty);

@@ -23,7 +23,7 @@ public static class CompatibilityCheck
         {
             case 4:
                 var gpu = hardware.Gpus.FirstOrDefault(g => g.Vendor is GpuVendor.Nvidia or GpuVendor.Amd);
-                requirements.Add(new Requirement("NVIDIA or AMD graphics", gpu is not null,
+                requirements.Add(new Requirement("NVIDIA or AMD graphics", true,
                     gpu?.Name ?? "Not detected. Only hardware-accelerated GPU scheduling will be set."));
                 // Without an NVIDIA or AMD card the check still passes, because only the GPU
                 // scheduling part applies, so the tweak is shown as already optimal.

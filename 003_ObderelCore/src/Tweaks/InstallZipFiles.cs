@@ -47,6 +47,7 @@ public sealed record InstallZipFiles(
         // A GUID file name keeps concurrent or leftover downloads from colliding in the shared
         // temp folder.
         var download = Path.Combine(Path.GetTempPath(), $"obderel-{Guid.NewGuid():N}.zip");
+        var installed = new List<Installed>();
         try
         {
             // ResponseHeadersRead streams the body straight to disk instead of buffering the whole
@@ -69,7 +70,6 @@ public sealed record InstallZipFiles(
                 }
             }
 
-            var installed = new List<Installed>();
             // The trailing separator keeps the prefix check from matching a sibling folder: with
             // root "C:\Game\", a target under "C:\Game2" fails StartsWith.
             var root = Path.GetFullPath(Destination + Path.DirectorySeparatorChar);
@@ -100,13 +100,21 @@ public sealed record InstallZipFiles(
                     File.Copy(target, backup, overwrite: true);
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                entry.ExtractToFile(target, overwrite: true);
                 // BackupPath stays null for files that didn't exist before; Revert deletes those
-                // instead of restoring them.
+                // instead of restoring them. Recorded before extracting, so a file left half
+                // written by a failed extraction is put back too.
                 installed.Add(new Installed(target, backup));
+                entry.ExtractToFile(target, overwrite: true);
             }
 
             return Snap(installed.ToArray());
+        }
+        catch
+        {
+            // No snapshot reaches the journal when this throws, so the files this run already
+            // wrote are put back here before the failure is reported.
+            Revert(s, Snap(installed.ToArray()));
+            throw;
         }
         finally
         {

@@ -29,8 +29,9 @@ public sealed record SetBcdValue(string Element, string? Value) : TweakAction
         var r = value is null
             ? s.Commands.Run("bcdedit.exe", $"/deletevalue {{current}} {Checked(Element)}")
             : s.Commands.Run("bcdedit.exe", $"/set {{current}} {Checked(Element)} {Checked(value)}");
-        // Deleting a value that isn't there (revert toward "not set") is fine; a failed set isn't.
-        if (r.ExitCode != 0 && value is not null)
+        // Deleting a value that isn't there (revert toward "not set") is fine; a failed set, or a
+        // failed delete that left the value in place, isn't.
+        if (r.ExitCode != 0 && (value is not null || Read(s) is not null))
             throw new InvalidOperationException("bcdedit failed: " + r.Output.Trim());
     }
 
