@@ -129,8 +129,8 @@ public sealed record EditIniFile(string Label,
                     ini.Set(key.Section, key.Key, key.Value);
             }
             s.Files.WriteText(state.Path, ini.ToString());
-            // Cleared after writing, so it only runs if the write succeeded; a file still
-            // read-only from apply would first have to be writable for this write.
+            // WriteText writes through the read-only flag that apply set; clearing it
+            // afterwards only runs if the write succeeded.
             if (Lock) s.Files.SetReadOnly(state.Path, false);
         }
     }
