@@ -37,7 +37,7 @@ public sealed class UpdaterTests : IAsyncLifetime
 
     private int RunUpdater()
     {
-        var start = new ProcessStartInfo("xvfb-run", ["-a", "mono", Built("001_part", "Updater.exe")]) { WorkingDirectory = App };
+        var start = new ProcessStartInfo("xvfb-run", ["-a", "mono", Built("Updater", "Updater.exe")]) { WorkingDirectory = App };
         start.Environment["OBDEREL_UPDATE_URL"] = _server.Url + "/api/update/";
         using var updater = Process.Start(start)!;
         Assert.True(updater.WaitForExit(TimeSpan.FromSeconds(90)));
