@@ -83,8 +83,6 @@ public class Updater
         // Start background work
         bgWorker.RunWorkerAsync();
 
-        GC.KeepAlive(this);
-
         return updateErrors.SUCCESS;
     }
 
@@ -106,8 +104,6 @@ public class Updater
 
         // Update inner panel width
         innerPanel.Width = width;
-
-        GC.KeepAlive(this);
     }
 
     // Handle task completion and errors
@@ -126,8 +122,6 @@ public class Updater
             LaunchUpdatedApplication();
             Environment.Exit((int)updateErrors.SUCCESS); // Exit with code 0
         }
-
-        GC.KeepAlive(this);
     }
 
     // Fetch the latest version from the update server
@@ -149,10 +143,7 @@ public class Updater
     private bool DownloadUpdate(string version)
     {
         if (string.IsNullOrEmpty(version))
-        {
-            GC.KeepAlive(this);
             return false;
-        }
 
         try
         {
@@ -191,8 +182,6 @@ public class Updater
 
         // Update inner panel width
         innerPanel.Width = width;
-
-        GC.KeepAlive(this);
     }
 
     // Download completion event handler
@@ -219,9 +208,7 @@ public class Updater
             string jsonResponse = client.DownloadString(url + "/checksum").Trim(); // Expecting JSON: {"checksum":"<hash>"}
             string expectedChecksum = ExtractValueFromJson(jsonResponse, "checksum");
             string actualChecksum = CalculateChecksum(DownloadFilePath);
-            bool isMatch = expectedChecksum == actualChecksum;
-            GC.KeepAlive(this);
-            return isMatch;
+            return expectedChecksum == actualChecksum;
         }
         catch (Exception)
         {
@@ -239,9 +226,7 @@ public class Updater
                 using (var sha256 = SHA256.Create())
                 {
                     byte[] hashBytes = sha256.ComputeHash(stream);
-                    string result = BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
-                    GC.KeepAlive(this);
-                    return result;
+                    return BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
                 }
             }
         }
@@ -349,8 +334,6 @@ public class Updater
             RestoreBackup();
             Environment.Exit(4); // Exit with code 4
         }
-
-        GC.KeepAlive(this);
     }
 
 
@@ -369,8 +352,6 @@ public class Updater
         {
             Environment.Exit(5); // Exit with code 5
         }
-
-        GC.KeepAlive(this);
     }
 
     // Launch the updated application
@@ -385,8 +366,6 @@ public class Updater
         {
             Environment.Exit(6); // Exit with code 6
         }
-
-        GC.KeepAlive(this);
     }
 
     // Helper method to extract value from JSON string
@@ -394,12 +373,7 @@ public class Updater
     {
         var match = new Regex($"\"{key}\":\"([^\"]*)\"").Match(json);
         if (match.Success)
-        {
-            string result = match.Groups[1].Value;
-            GC.KeepAlive(this);
-            return result;
-        }
-        GC.KeepAlive(this);
+            return match.Groups[1].Value;
         return null;
     }
 
@@ -410,8 +384,6 @@ public class Updater
         updateTimeoutTimer.Elapsed += new ElapsedEventHandler(OnTimeout);
         updateTimeoutTimer.AutoReset = false;
         updateTimeoutTimer.Start();
-
-        GC.KeepAlive(this);
     }
 
     // Stop the timeout timer
@@ -431,7 +403,5 @@ public class Updater
         // The timer raises this on a worker thread, so the form is closed on its own thread.
         updateForm.BeginInvoke(new MethodInvoker(updateForm.Close));
         Environment.Exit(7); // Exit with code 7
-
-        GC.KeepAlive(this);
     }
 }
