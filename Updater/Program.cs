@@ -1,6 +1,6 @@
 using System;
 
-internal class Module1
+internal class Program
 {
     [STAThread]
     internal static int Main(string[] args)
@@ -9,7 +9,7 @@ internal class Module1
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         using (updater.UpdateForm updateForm = new updater.UpdateForm())
         {
-            System.Windows.Forms.Application.Run((System.Windows.Forms.Form)updateForm);
+            System.Windows.Forms.Application.Run(updateForm);
         }
         return 0;
     }
