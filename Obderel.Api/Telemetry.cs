@@ -116,21 +116,21 @@ public static class TelemetryLifecycle
         if (state.LastVersion is null)
         {
             // A brand-new identity here has NO continuity: it is genuinely a first run.
-            events.Add(TelemetryEvent.Create("install", version, now,
+            events.Add(TelemetryEvent.Create(TelemetryEvents.Install, version, now,
                 new Dictionary<string, string> { ["setup"] = setup ?? "unknown" }));
-            events.Add(TelemetryEvent.Create("first_launch", version, now));
+            events.Add(TelemetryEvent.Create(TelemetryEvents.FirstLaunch, version, now));
         }
         else if (state.LastVersion != version)
         {
-            events.Add(TelemetryEvent.Create("update", version, now,
+            events.Add(TelemetryEvent.Create(TelemetryEvents.Update, version, now,
                 new Dictionary<string, string> { ["from"] = state.LastVersion }));
         }
-        events.Add(TelemetryEvent.Create("app_start", version, now));
+        events.Add(TelemetryEvent.Create(TelemetryEvents.AppStart, version, now));
         var today = DateOnly.FromDateTime(now.UtcDateTime);
         // Days are compared in UTC, so a launch just after local midnight may still fall on the
         // same day as the previous one.
         if (state.LastActiveDay != today)
-            events.Add(TelemetryEvent.Create("daily_active", version, now));
+            events.Add(TelemetryEvent.Create(TelemetryEvents.DailyActive, version, now));
         // The seams are updated in memory only; the caller must save the state, or the next launch
         // will repeat install, update or daily_active.
         state.LastVersion = version;
@@ -145,13 +145,13 @@ public static class TelemetryLifecycle
     {
         ArgumentNullException.ThrowIfNull(state);
         var props = new Dictionary<string, string> { ["opt"] = optimizationId.ToString(CultureInfo.InvariantCulture) };
-        var events = new List<TelemetryEvent> { TelemetryEvent.Create("optimization_applied", version, now, props) };
+        var events = new List<TelemetryEvent> { TelemetryEvent.Create(TelemetryEvents.OptimizationApplied, version, now, props) };
         if (!state.Activated)
         {
             state.Activated = true;
             // The activation event gets its own copy of props so the two events never share one
             // dictionary.
-            events.Add(TelemetryEvent.Create("activation", version, now, new Dictionary<string, string>(props)));
+            events.Add(TelemetryEvent.Create(TelemetryEvents.Activation, version, now, new Dictionary<string, string>(props)));
         }
         return events;
     }
@@ -193,9 +193,9 @@ public sealed class TelemetryQueue
             {
                 // Existing gap records are folded into the new one before they are stripped, so
                 // the count only grows: a prior count of 7 plus 4 dropped now gives count 11.
-                var prior = all.Where(e => e.Name == "telemetry_dropped")
+                var prior = all.Where(e => e.Name == TelemetryEvents.Dropped)
                     .Sum(e => int.TryParse(e.Props?.GetValueOrDefault("count"), out var n) ? n : 0);
-                var kept = all.Where(e => e.Name != "telemetry_dropped").ToList();
+                var kept = all.Where(e => e.Name != TelemetryEvents.Dropped).ToList();
                 // Example: capacity 500, 498 queued plus 5 new with no prior gap record gives 503
                 // kept, so drop = 503 - 499 = 4 and 499 survive behind the new gap record.
                 var drop = kept.Count - (Capacity - 1);
@@ -203,7 +203,7 @@ public sealed class TelemetryQueue
                 // The gap record goes to the front so the lossy stretch is reported ahead of the
                 // surviving events; it is stamped with the current time, not with the time of any
                 // dropped event.
-                all.Insert(0, TelemetryEvent.Create("telemetry_dropped", version, DateTimeOffset.UtcNow,
+                all.Insert(0, TelemetryEvent.Create(TelemetryEvents.Dropped, version, DateTimeOffset.UtcNow,
                     new Dictionary<string, string> { ["count"] = (drop + prior).ToString(CultureInfo.InvariantCulture) }));
             }
             WriteAll(all);

@@ -33,9 +33,9 @@ public static class UsageTracker
         ArgumentNullException.ThrowIfNull(state);
         // The order of checks matters: a version change reports update even on a new day, so each
         // launch sends at most one ping.
-        string? evt = state.ReportedVersion is null ? "install"
-            : state.ReportedVersion != version ? "update"
-            : state.ReportedDay != today ? "active"
+        string? evt = state.ReportedVersion is null ? UsageEvent.Install
+            : state.ReportedVersion != version ? UsageEvent.Update
+            : state.ReportedDay != today ? UsageEvent.Active
             : null;
         return evt is null ? null : new UsagePing(state.InstallId, evt, version, osVersion);
     }
