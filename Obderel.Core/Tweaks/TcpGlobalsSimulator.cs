@@ -20,7 +20,7 @@ public sealed class TcpGlobalsSimulator
     /// <summary>
     /// Starts at SetDefaultHopLimit.WindowsDefault's value, 128.
     /// </summary>
-    public int HopLimit { get; set; } = 128;
+    public int HopLimit { get; set; } = SetDefaultHopLimit.WindowsDefault;
 
     /// <summary>Null for any command this fake does not own, so it composes behind one that does.</summary>
     public CommandResult? TryRun(string arguments)
