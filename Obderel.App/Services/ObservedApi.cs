@@ -19,7 +19,7 @@ public sealed class ObservedApi(IObderelApi inner, TelemetryService telemetry) :
 		AuthResult result = await inner.LoginAsync(username, password, rememberMe, ct).ConfigureAwait(false);
 		if (result.Success)
 		{
-			telemetry.Track("sign_in", new Dictionary<string, string> { ["method"] = "password" });
+			telemetry.Track(TelemetryEvents.SignIn, new Dictionary<string, string> { ["method"] = "password" });
 		}
 		return result;
 	}
@@ -29,7 +29,7 @@ public sealed class ObservedApi(IObderelApi inner, TelemetryService telemetry) :
 		AuthResult result = await inner.RegisterAsync(email, username, password, ct).ConfigureAwait(false);
 		if (result.Success)
 		{
-			telemetry.Track("account_registered", new Dictionary<string, string> { ["method"] = "password" });
+			telemetry.Track(TelemetryEvents.AccountRegistered, new Dictionary<string, string> { ["method"] = "password" });
 		}
 		return result;
 	}
@@ -45,7 +45,7 @@ public sealed class ObservedApi(IObderelApi inner, TelemetryService telemetry) :
 		if (result.Success)
 		{
 			// Records the provider's wire name as the method.
-			telemetry.Track("sign_in", new Dictionary<string, string> { ["method"] = provider.ToWireString() });
+			telemetry.Track(TelemetryEvents.SignIn, new Dictionary<string, string> { ["method"] = provider.ToWireString() });
 		}
 		return result;
 	}
@@ -60,10 +60,10 @@ public sealed class ObservedApi(IObderelApi inner, TelemetryService telemetry) :
 	public async Task<CheckoutResult> BuyPremiumAsync(CancellationToken ct = default)
 	{
 		// Tracked before the call, so an abandoned or throwing checkout still counts as started.
-		telemetry.Track("checkout_started");
+		telemetry.Track(TelemetryEvents.CheckoutStarted);
 		CheckoutResult result = await inner.BuyPremiumAsync(ct).ConfigureAwait(false);
 		// The status, never a URL or token: a purchase result names nothing personal.
-		telemetry.Track("checkout_result",
+		telemetry.Track(TelemetryEvents.CheckoutResult,
 			new Dictionary<string, string> { ["result"] = result.Status.ToString().ToLowerInvariant() });
 		return result;
 	}

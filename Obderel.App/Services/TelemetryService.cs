@@ -425,7 +425,7 @@ public sealed class TelemetryService : IDisposable
 		string? url = await _transport.RequestLinkAsync(state, ct).ConfigureAwait(false);
 		if (url is not null && _openBrowser(url))
 		{
-			Enqueue([TelemetryEvent.Create("link_opened", Version, DateTimeOffset.UtcNow)]);
+			Enqueue([TelemetryEvent.Create(TelemetryEvents.LinkOpened, Version, DateTimeOffset.UtcNow)]);
 		}
 	}
 	public void Dispose()

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Obderel.Api;
 using Obderel.App.Services;
 
 namespace Obderel.App.ViewModels;
@@ -184,7 +185,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The page a person reaches by choice on the way to buying is exactly the
         // one that says whether anyone does.
         if (value == Page.Premium)
-            Services.Telemetry.Track("upgrade_viewed", new() { ["source"] = "app" });
+            Services.Telemetry.Track(TelemetryEvents.UpgradeViewed, new() { ["source"] = "app" });
     }
 
     /// <summary>
