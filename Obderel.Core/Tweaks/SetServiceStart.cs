@@ -36,7 +36,7 @@ public sealed record SetServiceStart(string Service, ServiceStart Start) : Tweak
             return;
         // The enum's numeric value is written as the registry DWORD; DelayedAutostart is left
         // untouched on apply.
-        s.Registry.Set(StartPath, RegValue.DWord((uint)(int)Start));
+        s.Registry.Set(StartPath, RegValue.DWord((uint)Start));
         // Only disabling stops the service; a stop that fails or times out still leaves the start
         // type set.
         if (Start == ServiceStart.Disabled)
